@@ -1,0 +1,89 @@
+using System;
+using System.IO;
+using System.Runtime.Serialization.Formatters.Binary;
+using System.Windows.Forms;
+
+namespace Syrezo.BinaryIO
+{
+    public class BinaryIO
+    {
+        private Stream stream;
+        private BinaryFormatter bf;
+        private BinaryMode bm;
+        private bool isOpen;   //  flags to show if the file\buffer is open
+        public bool IsOpen
+        {
+            get
+            {
+                return isOpen;
+            }
+        }
+
+        private BinaryIO()
+        {
+
+        }
+        public BinaryIO(string fileName, BinaryMode bm)
+        //opens the file, needs to know if it's read or write
+        {
+            isOpen = false;
+            this.bm = bm;
+            try
+            {
+                stream = File.Open(fileName, bm == BinaryMode.Read ? FileMode.Open : FileMode.Create);
+            }
+            catch (System.IO.IOException e)
+            {
+                if (alert_window)
+                    MessageBox.Show(e.Message + "BinaryIO construnctor: could not open " + fileName);
+                throw e;
+            }
+            bf = new BinaryFormatter();
+            isOpen = true;
+        }
+
+        public void Write(Object obj)
+        {
+
+            //this tests if file is open for reading, throws exception if it is.
+            if (bm == BinaryMode.Read)
+            {
+                throw new System.IO.IOException("BinaryIO: attempt to Read from a write stream", null);
+            }
+            bf.Serialize(stream, obj);
+        }
+        public Object Read()
+        {
+            //this tests if file is open for writing, throws exception if it is.
+            if (bm == BinaryMode.Write)
+            {
+                throw new System.IO.IOException("BinaryIO: attempt to Write to a Read stream", null);
+            }
+            Object obj = bf.Deserialize(stream);
+            return obj;
+        }
+        public void Close()
+        {
+            stream.Close();
+        }
+
+        //static functions
+        public static void Write(Object obj, string file)
+        {
+            BinaryIO bio = new BinaryIO(file, BinaryMode.Write);
+            bio.Write(obj);
+            bio.Close();
+        }
+
+        public static Object Read(string file)
+        {
+            BinaryIO bio = new BinaryIO(file, BinaryMode.Read);
+            Object obj = new Object();
+            obj = bio.Read();
+            bio.Close();
+            return obj;
+        }
+        private static bool alert_window = false;	 // this determines if a window will appear when the file reading\writing fails
+
+    }
+}
