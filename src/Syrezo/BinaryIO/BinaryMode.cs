@@ -1,0 +1,8 @@
+namespace Syrezo.BinaryIO
+{
+    public enum BinaryMode
+    {
+        Read,
+        Write
+    }
+}
