@@ -129,7 +129,7 @@ namespace nwElite
 					SessionInfo502 si = (SessionInfo502)(obj);
 					Console.WriteLine( "Connection reported: {0} ({1})",si.ComputerName,si.UserName);
 				}
-				for(int i = 0;i < active.Count;i++)// check for disconnects
+				for(int i = active.Count-1;i >= 0;i--)// check for disconnects
 				{
 					bool concheck = false;
 					int j;
@@ -180,7 +180,7 @@ namespace nwElite
 			}
 			else // no connections
 			{
-				for(int z = 0;z < active.Count;z++)
+				for(int z = active.Count-1;z >= 0;z--)
 				{
 					remove( (ComputerData)active[z] );
 				}
@@ -193,7 +193,7 @@ namespace nwElite
 				foreach (ComputerData cdata in active)
 				{
 					ArrayList aFiles = cdata.Active;
-					for(int i = 0;i < aFiles.Count;i++)// check for file closes
+					for(int i = aFiles.Count-1;i >= 0;i--)// check for file closes
 					{
 						bool foundCheck = false;
 						foreach(FileInfo2 obj in files)
@@ -236,7 +236,7 @@ namespace nwElite
 			{
 				foreach( ComputerData cdata in active )
 				{
-					for (int i = 0;i < cdata.Active.Count;i++)
+					for (int i = cdata.Active.Count-1;i >= 0;i--)
 					{
 						removeNode(cdata,(NodeData)cdata.Active[i]);
 					}
@@ -288,9 +288,8 @@ namespace nwElite
 			}
 			if (list.Tag == tree.Nodes[0])// if the selected node is the root, list computers
 			{
-				// On a fresh fill inactive computers go in first and active ones last, so greyed
-				// items sit above the active ones; the backward scans below rely on this and stop
-				// at the first grey item.
+				// On a fresh fill inactive computers go in first and active ones last; the scans
+				// below skip grey items wherever they stand.
 				if ( list.Items.Count == 0 && active.Count+inactive.Count != 0 )
 				{
 					for (int i = 0;i < inactive.Count;i++)
@@ -307,10 +306,9 @@ namespace nwElite
 					// remove all computers that are no longer in the list
 					for (int i = list.Items.Count - 1;i >= 0;i--)
 					{
-						// Scanning from the end, the first grey item marks the start of the
-						// inactive block, so nothing above it is checked.
+						// Grey items are disconnected computers already; skip them.
 						if ( list.Items[i].ForeColor == Color.Gray )
-							break;
+							continue;
 
 						bool found = false;
 						foreach( ComputerData cdata in active )
@@ -333,7 +331,7 @@ namespace nwElite
 						for ( i = list.Items.Count - 1;i >= 0;i-- )
 						{
 							if ( list.Items[i].ForeColor == Color.Gray )
-								break;
+								continue;
 
 							if ( list.Items[i].Text == cdata.Compname )
 							{
@@ -675,7 +673,7 @@ namespace nwElite
 		}
 
 		/// <summary>
-		/// Items are greyed rather than removed, which keeps the order the refresh scans rely on.
+		/// Items are greyed rather than removed.
 		/// </summary>
 		private void removeListComputer(ListViewItem lvi)
 		{
@@ -981,6 +979,7 @@ namespace nwElite
 			if ( closeClick && toSystrayOnClose )
 			{
 				this.Hide();
+				notifyIcon1.ContextMenu.MenuItems[0].Enabled = true;
 				cea.Cancel = true;
 				closeClick = false;
 			}
