@@ -7,7 +7,6 @@ using System.Reflection;
 using System.Threading;
 using System.Windows.Forms;
 using Xunit;
-using Window = nwElite.nwElite;
 
 [assembly: CollectionBehavior(DisableTestParallelization = true)]
 
@@ -81,10 +80,10 @@ namespace nwElite.Tests
 		/// <summary>
 		/// A window started in a new working folder, shown, as the program starts it.
 		/// </summary>
-		public static Window Start(string dir = null)
+		public static nwElite Start(string dir = null)
 		{
 			Directory.SetCurrentDirectory(dir ?? TempDir());
-			Window w = new Window();
+			nwElite w = new nwElite();
 			w.Show();
 			return w;
 		}
@@ -94,17 +93,22 @@ namespace nwElite.Tests
 			return o.GetType().GetField(field, BindingFlags.NonPublic | BindingFlags.Instance).GetValue(o);
 		}
 
+		public static void Set(object o, string field, object value)
+		{
+			o.GetType().GetField(field, BindingFlags.NonPublic | BindingFlags.Instance).SetValue(o, value);
+		}
+
 		public static object Call(object o, string method, params object[] args)
 		{
 			return o.GetType().GetMethod(method, BindingFlags.NonPublic | BindingFlags.Instance).Invoke(o, args);
 		}
 
 		/// <summary>
-		/// One timer tick, as OnTimerTick runs it.
+		/// One tick of the window's timer.
 		/// </summary>
-		public static void Tick(Window w)
+		public static void Tick(nwElite w)
 		{
-			Call(w, "refreshData");
+			Call(Get(w, "timer"), "OnTick", EventArgs.Empty);
 		}
 
 		public static void Until(Func<bool> done)
@@ -117,7 +121,7 @@ namespace nwElite.Tests
 		/// <summary>
 		/// Ticks until done holds.
 		/// </summary>
-		public static void TickUntil(Window w, Func<bool> done)
+		public static void TickUntil(nwElite w, Func<bool> done)
 		{
 			Until(() => { Tick(w); return done(); });
 		}
@@ -144,7 +148,7 @@ namespace nwElite.Tests
 			t.Dispose();
 		}
 
-		public static ArrayList List(Window w, string field)
+		public static ArrayList List(nwElite w, string field)
 		{
 			return (ArrayList)Get(w, field);
 		}
