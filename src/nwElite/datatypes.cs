@@ -11,26 +11,27 @@ namespace nwElite
     [Serializable()]
     public class fileSize
     {
-        int size;
-        public int bytes { get { return size; } }
-        public float kbytes { get { return size / 1024; } }
-        public float mbytes { get { return size / 1048576; } }
-        public fileSize(long size) { this.size = (int)size; }
-        public static implicit operator int(fileSize fs) { return fs.size; }
+        long size;
+        public long bytes { get { return size; } }
+        public float kbytes { get { return size / 1024f; } }
+        public float mbytes { get { return size / 1048576f; } }
+        public fileSize(long size) { this.size = size; }
+        public static implicit operator long(fileSize fs) { return fs.size; }
 
         public override string ToString()
         {
             if (size < 2048)
                 return "1 KB";
             else if (size < 1048576)
-                return string.Format("{0:N2} KB", size / 1024);
-            else return string.Format("{0:N2} MB", size / 1048576);
+                return string.Format("{0:N2} KB", size / 1024.0);
+            else return string.Format("{0:N2} MB", size / 1048576.0);
         }
     }
 
     /// <summary>
     /// superclass for both types of data (so ID could be used for any node)
     /// </summary>
+    [Serializable()]
     abstract class Data
     {
         protected DateTime entry;
@@ -67,7 +68,7 @@ namespace nwElite
     [Serializable()]
     class ComputerData : Data
     {
-        int total_transfer;
+        long total_transfer;
         int activeTime;
         TreeNode treenode;
         /// <summary>

@@ -225,7 +225,7 @@ namespace nwElite
 								break;
 							}
 						}
-						if (!foundCheck)
+						if (!foundCheck && current.UserName == cdata.Username)
 						{
 							addNode(cdata,current);
 						}

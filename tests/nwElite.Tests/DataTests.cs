@@ -1,5 +1,6 @@
 using System;
 using System.IO;
+using System.Runtime.Serialization;
 using Syrezo.BinaryIO;
 using Xunit;
 using static nwElite.Tests.Util;
@@ -22,6 +23,16 @@ namespace nwElite.Tests
 			Assert.Throws<IOException>(() => reader.Write(1));
 			reader.Close();
 			Assert.ThrowsAny<IOException>(() => BinaryIO.Read(file + ".missing"));
+
+			// a computer's data, with a file over 2 GB, is written whole, but only primitive values are read back
+			ComputerData cd = new ComputerData("pc", "user");
+			string big = Path.Combine(TempDir(), "big.bin");
+			using (FileStream fs = File.Create(big))
+				fs.SetLength(3L << 30);
+			cd.AddNode(new NodeData(big, cd));
+			Assert.Equal(3L << 30, ((NodeData)cd.Active[0]).size.bytes);
+			BinaryIO.Write(cd, file);
+			Assert.Throws<SerializationException>(() => BinaryIO.Read(file));
 		}
 
 		[Fact]

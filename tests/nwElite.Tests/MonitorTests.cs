@@ -88,6 +88,16 @@ namespace nwElite.Tests
 				Assert.Empty(cd.Active);
 				Assert.Equal(path, ((NodeData)cd.Inactive[0]).Path);
 				Assert.Equal(Color.Gray, list.Items[0].ForeColor);
+
+				// another user's computer gets none of this user's files
+				using (Client alice = new Client("::1", "alice%pw"))
+				{
+					c.Send("open a.txt");
+					TickUntil(w, () => List(w, "active").Count == 2 && cd.Active.Count == 1);
+					Tick(w);
+					Assert.Empty(((ComputerData)List(w, "active")[1]).Active);
+					Assert.Empty(((ComputerData)List(w, "active")[1]).Inactive);
+				}
 			}
 		}
 

@@ -13,8 +13,8 @@ using Xunit;
 namespace nwElite.Tests
 {
 	/// <summary>
-	/// A Samba server on loopback port 1445 with a guest share in a temp folder; state directories
-	/// stay at their defaults, so smbstatus sees its sessions.
+	/// A Samba server on loopback port 1445 with a guest share in a temp folder and a user alice
+	/// (password pw); state directories stay at their defaults, so smbstatus sees its sessions.
 	/// </summary>
 	public class Samba : IDisposable
 	{
@@ -26,6 +26,16 @@ namespace nwElite.Tests
 			string conf = Path.Combine(Share, "..", Path.GetFileName(Share) + ".conf");
 			File.WriteAllText(conf, "[global]\nserver role = standalone server\ninterfaces = lo\nbind interfaces only = yes\n" +
 				"smb ports = 1445\nmap to guest = Bad User\n[share]\npath = " + Share + "\nguest ok = yes\nread only = no\n");
+			Process.Start("useradd", "-M alice").WaitForExit();
+			ProcessStartInfo psi = new ProcessStartInfo("smbpasswd", "-a -s alice");
+			psi.UseShellExecute = false;
+			psi.RedirectStandardInput = true;
+			using (Process p = Process.Start(psi))
+			{
+				p.StandardInput.Write("pw\npw\n");
+				p.StandardInput.Close();
+				p.WaitForExit();
+			}
 			smbd = Process.Start("smbd", "--foreground -s " + conf);
 			Util.Until(() => { try { new TcpClient("127.0.0.1", 1445).Close(); return true; } catch (SocketException) { return false; } });
 		}
@@ -40,15 +50,16 @@ namespace nwElite.Tests
 	public class SambaCollection : ICollectionFixture<Samba> {}
 
 	/// <summary>
-	/// An smbclient session on the share from 127.0.0.1 or ::1, fed commands on its standard input.
+	/// An smbclient session on the share from 127.0.0.1 or ::1, as guest or as user%password, fed
+	/// commands on its standard input.
 	/// </summary>
 	class Client : IDisposable
 	{
 		readonly Process p;
 
-		public Client(string ip)
+		public Client(string ip, string user = null)
 		{
-			ProcessStartInfo psi = new ProcessStartInfo("smbclient", "//localhost/share -I " + ip + " -p 1445 -N");
+			ProcessStartInfo psi = new ProcessStartInfo("smbclient", "//localhost/share -I " + ip + " -p 1445 " + (user == null ? "-N" : "-U " + user));
 			psi.UseShellExecute = false;
 			psi.RedirectStandardInput = true;
 			psi.RedirectStandardOutput = true;

@@ -1,5 +1,6 @@
 using System;
 using System.IO;
+using System.Runtime.Serialization;
 using System.Runtime.Serialization.Formatters.Binary;
 using System.Windows.Forms;
 
@@ -39,6 +40,7 @@ namespace Syrezo.BinaryIO
                 throw e;
             }
             bf = new BinaryFormatter();
+            bf.Binder = new PrimitiveBinder();
             isOpen = true;
         }
 
@@ -71,19 +73,43 @@ namespace Syrezo.BinaryIO
         public static void Write(Object obj, string file)
         {
             BinaryIO bio = new BinaryIO(file, BinaryMode.Write);
-            bio.Write(obj);
-            bio.Close();
+            try
+            {
+                bio.Write(obj);
+            }
+            finally
+            {
+                bio.Close();
+            }
         }
 
         public static Object Read(string file)
         {
             BinaryIO bio = new BinaryIO(file, BinaryMode.Read);
             Object obj = new Object();
-            obj = bio.Read();
-            bio.Close();
+            try
+            {
+                obj = bio.Read();
+            }
+            finally
+            {
+                bio.Close();
+            }
             return obj;
         }
         private static bool alert_window = false;	 // this determines if a window will appear when the file reading\writing fails
+
+        // reading gives back primitive values (int, bool, ...) only, so a file can't have other types made
+        private class PrimitiveBinder : SerializationBinder
+        {
+            public override Type BindToType(string assemblyName, string typeName)
+            {
+                Type type = typeof(Object).Assembly.GetType(typeName);
+                if (type == null || !type.IsPrimitive)
+                    throw new SerializationException("BinaryIO: type not allowed: " + typeName);
+                return type;
+            }
+        }
 
     }
 }
