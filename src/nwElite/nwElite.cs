@@ -126,7 +126,7 @@ namespace nwElite
 			{
 				foreach(SessionInfo obj in check)
 				{
-					SessionInfo502 si = (SessionInfo502)(obj);
+					SessionInfo502 si = (SessionInfo502)obj;
 					Console.WriteLine( "Connection reported: {0} ({1})",si.ComputerName,si.UserName);
 				}
 				for(int i = active.Count-1;i >= 0;i--)// check for disconnects
@@ -145,7 +145,7 @@ namespace nwElite
 					}
 					if (concheck)
 					{
-						((ComputerData)active[i]).ActiveTime = ((SessionInfo1)((SessionInfo502)check[j])).ActiveTime;
+						((ComputerData)active[i]).ActiveTime = ((SessionInfo502)check[j]).ActiveTime;
 					}
 					else // remove the active object
 					{
