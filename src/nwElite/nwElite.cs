@@ -766,7 +766,7 @@ namespace nwElite
 			toolbar.Buttons.Add( t );
 			ContextMenu cMenu = new ContextMenu();
 			string[] views = { "Large Icons","Small Icons","List","Details" };
-			for (int j = 0;j < 4;j++)
+			for (int j = 0;j < views.Length;j++)
 			{
 				cMenu.MenuItems.Add( views[j], new EventHandler( OnToolbarViewClick ) );
 			}
