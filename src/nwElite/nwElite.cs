@@ -873,7 +873,7 @@ namespace nwElite
 					list.View = View.Details;
 					break;
 			}
-		}// end OnViewClick
+		}// end OnToolbarViewClick
 
 		private void OnMenuClick( object obj, EventArgs ea )
 		{
@@ -899,7 +899,7 @@ namespace nwElite
 					list.View = View.Details;
 					break;
 			}
-		}// end OnMenuViewClick
+		}// end OnMenuViewListClick
 		
 		private void OnMenuViewOptionsClick(object obj, EventArgs ea)
 		{
