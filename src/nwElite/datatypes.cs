@@ -158,7 +158,7 @@ namespace nwElite
             this.path = path;
             computerdata = cd;
             System.IO.FileAttributes fa = System.IO.File.GetAttributes(path);
-            if (((int)fa & (int)System.IO.FileAttributes.Directory) > 0)
+            if ((fa & System.IO.FileAttributes.Directory) != 0)
             {
                 isDirectory = true;
                 fsi = new System.IO.DirectoryInfo(path);
