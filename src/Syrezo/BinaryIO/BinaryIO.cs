@@ -61,8 +61,7 @@ namespace Syrezo.BinaryIO
             {
                 throw new System.IO.IOException("BinaryIO: attempt to Write to a Read stream", null);
             }
-            Object obj = bf.Deserialize(stream);
-            return obj;
+            return bf.Deserialize(stream);
         }
         public void Close()
         {
@@ -86,16 +85,14 @@ namespace Syrezo.BinaryIO
         public static Object Read(string file)
         {
             BinaryIO bio = new BinaryIO(file, BinaryMode.Read);
-            Object obj = new Object();
             try
             {
-                obj = bio.Read();
+                return bio.Read();
             }
             finally
             {
                 bio.Close();
             }
-            return obj;
         }
         private static bool alert_window = false;	 // this determines if a window will appear when the file reading\writing fails
 
